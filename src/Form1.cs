@@ -121,6 +121,7 @@ namespace RFID_test
 			// 
 			// Form1
 			// 
+			this.Font = new System.Drawing.Font("Tahoma", 8F);
 			this.AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
 			this.AutoScroll = true;
@@ -156,6 +157,15 @@ namespace RFID_test
 				}
 			}
 		base.Dispose( disposing );
+		}
+
+		/// <summary>
+		/// The main entry point for the application.
+		/// </summary>
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new Form1());
 		}
 
 		private void connectButton_Click(object sender, System.EventArgs e)
