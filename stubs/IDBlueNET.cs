@@ -67,7 +67,7 @@ namespace Cathexis.IDBlue
 			Thread reader = new Thread(() =>
 			{
 				string line;
-				while (!_disposed && (line = input.ReadLine()) != null)
+				while ((line = input.ReadLine()) != null)
 				{
 					string played = line;
 					_context.Post(state => Play(played), null);
@@ -171,7 +171,8 @@ namespace Cathexis.IDBlue
 		public ErrorCode ReadBlocks(string mediaId, int offset, int count, ref ArrayList blocks)
 		{
 			ErrorCode ret = Check(mediaId, offset, count);
-			for (int i = 0; ret == ErrorCode.Success && i < count; i++)
+			if (ret != ErrorCode.Success) return ret;
+			for (int i = 0; i < count; i++)
 				blocks.Add(_tags[mediaId][offset + i].Clone());
 			return ret;
 		}
@@ -179,8 +180,9 @@ namespace Cathexis.IDBlue
 		public ErrorCode WriteBlocks(string mediaId, int offset, ArrayList blocks)
 		{
 			ErrorCode ret = Check(mediaId, offset, blocks.Count);
-			byte[][] tag = ret == ErrorCode.Success ? _tags[mediaId] : null;
-			for (int i = 0; tag != null && i < blocks.Count; i++)
+			if (ret != ErrorCode.Success) return ret;
+			byte[][] tag = _tags[mediaId];
+			for (int i = 0; i < blocks.Count; i++)
 			{
 				int index = offset + i;
 				byte[] block = (byte[])((byte[])blocks[i]).Clone();
