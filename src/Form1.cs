@@ -328,6 +328,7 @@ namespace RFID_test
 					_driver.EndCommands(false); // commit changes
 					Append ("Cleared tag");
 				}
+				else _driver.EndCommands(true); // nothing to write: end the batch begun above
 			}
 		}
 
